@@ -331,11 +331,11 @@ public class Updater : MonoBehaviour
 	}
 	private void SVNRelocate (int id)
 	{
-		LaunchSVN ("relocate  --username " + QuoteArgument (username) + " --password " + QuoteArgument (password) + " --non-interactive --no-auth-cache " + QuoteArgument (repository_url) + " " + QuoteArgument (sim_path [(int)PATH_ID.ROOT] + "/" + sim_path [id]));
+		LaunchSVN ("relocate  --username " + QuoteArgument (username) + " --password " + QuoteArgument (password) + " --non-interactive --no-auth-cache " + QuoteArgument (repository_url + "/" + sim_path [id].Replace("\\","/")) + " " + QuoteArgument (sim_path [(int)PATH_ID.ROOT] + "/" + sim_path [id]));
 	}
 	private void SVNRevert (int id)
 	{
-		LaunchSVN ("revert --username " + QuoteArgument (username) + " --password " + QuoteArgument (password) + " --non-interactive --no-auth-cache --accept theirs-conflict --depth=infinity " + QuoteArgument (sim_path [(int)PATH_ID.ROOT] + "\\" + sim_path [id]));
+		LaunchSVN ("revert --username " + QuoteArgument (username) + " --password " + QuoteArgument (password) + " --non-interactive --no-auth-cache --depth=infinity " + QuoteArgument (sim_path [(int)PATH_ID.ROOT] + "\\" + sim_path [id]));
 	}
 	private void SVNUpdate (int id)
 	{
@@ -392,7 +392,7 @@ public class Updater : MonoBehaviour
 			if (Cerberus.IsExecutionAllowed ()) {
 				process.StartInfo.UseShellExecute = false;
 				process.StartInfo.WorkingDirectory = sim_path [(int)PATH_ID.SIM];
-				process.StartInfo.FileName = sim_path [(int)PATH_ID.SIM] + "\\" + sim_name;
+				process.StartInfo.FileName = Path.Combine (sim_path [(int)PATH_ID.SIM], sim_name);
 				process.StartInfo.Arguments = sim_args;
 				
 				Debug.Log ("Working directory: "+process.StartInfo.WorkingDirectory+
