@@ -50,13 +50,16 @@ public static class Encryption
 	}
 
 	/// <summary>
-	/// Returns an empty string on any failure, including a wrong key or corrupt data, so callers
-	/// cannot tell that apart from an empty file.
+	/// A missing file throws FileNotFoundException, which FileReader reports. Any other failure,
+	/// including a wrong key or corrupt data, returns an empty string, so callers cannot tell that
+	/// apart from an empty file.
 	/// </summary>
 	public static string ReadEncryptedFile_ToString (string encrypted_file)
 	{
 		try {
 			return DecryptStringFromBytes_Aes (File.ReadAllBytes (encrypted_file), Encoding.UTF8.GetBytes (key_seed), Encoding.UTF8.GetBytes (IV_seed));
+		} catch (FileNotFoundException) {
+			throw;
 		} catch (Exception e) {
 			Debug.LogError (e.Message);
 			return string.Empty;

@@ -68,8 +68,8 @@ public class HelperTests
 
 		string log = Scene.Capture (() => {
 			Assert.Empty (Encryption.ReadEncryptedFile (folder + "/plain.txt"));
-			Assert.Equal (string.Empty, Encryption.ReadEncryptedFile_ToString (folder + "/missing.txt"));
+			Assert.Throws<FileNotFoundException> (() => Encryption.ReadEncryptedFile_ToString (folder + "/missing.txt"));
 		});
-		Assert.Equal (2, log.Split (new[] { "Error: " }, StringSplitOptions.None).Length - 1);
+		Assert.Equal (1, log.Split (new[] { "Error: " }, StringSplitOptions.None).Length - 1);
 	}
 }
