@@ -18,7 +18,7 @@ public class Updater : MonoBehaviour
 	private string[] m_LanBundlesPath = new string[] { "EN", "ES", "BR" };
 	private string[] m_LocBundlesPath = new string[] { "BR", "CH", "ES" };
 	private string[] m_ProBundlesPath = new string[] { "Product\\SimesCar", "Product\\SimesTruck", "Product\\ProSAuto" };
-	private string m_SncUpdaterPath = "ScnUpdater";
+	private string m_ScnUpdaterPath = "ScnUpdater";
 
 	/// <summary>
 	/// Indexed by PATH_ID; eight entries cover everything up to ROOT.
@@ -138,7 +138,7 @@ public class Updater : MonoBehaviour
 			sim_path [(int)PATH_ID.LOC] = sim_path [(int)PATH_ID.BUN] + "\\" + k_localized + "\\" + m_LocBundlesPath [m_AppData ["Country"] - 1];
 			sim_path [(int)PATH_ID.PRO] = sim_path [(int)PATH_ID.BUN] + "\\" + m_ProBundlesPath [(int)m_AppData ["ProductModel"]];
 			sim_path [(int)PATH_ID.COM] = sim_path [(int)PATH_ID.BUN] + "\\" + k_common;
-			sim_path [(int)PATH_ID.UPD] = m_SncUpdaterPath;
+			sim_path [(int)PATH_ID.UPD] = m_ScnUpdaterPath;
 			
 			for (int i=0; i<(int)PATH_ID.BUN; i++) {
 				UnityEngine.Debug.Log ("Rutas: ");
