@@ -39,8 +39,7 @@ public class FileReader
 		TextAsset textAsset = Resources.Load (fileName) as TextAsset;
 
 		if (textAsset) {
-			string text = textAsset.text;
-			dictionary = ParseStringAsStringIntDictionary (text);
+			dictionary = ParseStringAsStringIntDictionary (textAsset.text);
 		} else {
 			Debug.LogError ("File not found: " + fileName);
 			dictionary = null;
@@ -77,8 +76,7 @@ public class FileReader
 		TextAsset textAsset = Resources.Load (fileName) as TextAsset;
 		
 		if (textAsset) {
-			string text = textAsset.text;
-			dictionary = ParseStringAsStringStringDictionary (text);
+			dictionary = ParseStringAsStringStringDictionary (textAsset.text);
 		} else {
 			Debug.LogError ("File not found: " + fileName);
 			dictionary = null;

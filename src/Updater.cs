@@ -21,9 +21,9 @@ public class Updater : MonoBehaviour
 	private string m_ScnUpdaterPath = "ScnUpdater";
 
 	/// <summary>
-	/// Indexed by PATH_ID; eight entries cover everything up to ROOT.
+	/// Indexed by PATH_ID, one entry for each id before SIZE.
 	/// </summary>
-	private string[] sim_path = new string[8];
+	private string[] sim_path = new string[(int)PATH_ID.SIZE];
 	
 	private const string config_file_name = "config.txt";
 	private const string version_file_path = "Data/AssetsBundles";
@@ -136,7 +136,7 @@ public class Updater : MonoBehaviour
 			// this block.
 			sim_path [(int)PATH_ID.LAN] = sim_path [(int)PATH_ID.BUN] + "\\" + k_language + "\\" + m_LanBundlesPath [m_AppData ["Language"] - 1];
 			sim_path [(int)PATH_ID.LOC] = sim_path [(int)PATH_ID.BUN] + "\\" + k_localized + "\\" + m_LocBundlesPath [m_AppData ["Country"] - 1];
-			sim_path [(int)PATH_ID.PRO] = sim_path [(int)PATH_ID.BUN] + "\\" + m_ProBundlesPath [(int)m_AppData ["ProductModel"]];
+			sim_path [(int)PATH_ID.PRO] = sim_path [(int)PATH_ID.BUN] + "\\" + m_ProBundlesPath [m_AppData ["ProductModel"]];
 			sim_path [(int)PATH_ID.COM] = sim_path [(int)PATH_ID.BUN] + "\\" + k_common;
 			sim_path [(int)PATH_ID.UPD] = m_ScnUpdaterPath;
 			
